@@ -1,0 +1,50 @@
+using System;
+using System.Diagnostics;
+using Citrix.Cps.Wfapi;
+using Citrix.Cps.Wfapi.IcaDataTypes;
+
+namespace AlmeLor.ICAv4
+{
+    class IcaCommandChannel : AbstractProtocolHandler
+    {
+        /// <summary>
+        /// One command channel is shared by every instance through a static field. Only the first
+        /// construction opens it and checks the version.
+        /// </summary>
+        private const string VIRTUAL_CHANNEL_CMD = "OLYCMD";
+        private static VirtualChannel velvodorComChannel; 
+
+        public IcaCommandChannel() {
+            if (velvodorComChannel == null) {
+                velvodorComChannel = new VirtualChannel(Process.GetCurrentProcess().SessionId, VIRTUAL_CHANNEL_CMD);
+
+                var clientData = VirtualDriverClientToHost.FromByteArray(velvodorComChannel.QueryClientData(), 0);
+                byte vMaj = clientData.Header.VersionHighest;
+                byte vMin = clientData.Header.VersionLowest;
+
+                // The check fails only when the major version is not 4 and the minor version is
+                // above 0.
+                if (vMaj != 4 && vMin > 0)
+                    throw new NotImplementedException($"Unsupported ICA driver version {vMaj}.{vMin}");
+            }
+            
+        }
+
+        protected override void WriteRaw(byte[] data)
+        {
+            velvodorComChannel.WriteData(data);
+        }
+
+        /// <summary>
+        /// Reads up to 512 bytes and trims the array to the length actually received.
+        /// </summary>
+        protected override byte[] ReadRaw(uint timeout)
+        {
+            byte[] data = new byte[512];
+            int len = velvodorComChannel.ReadData((int)timeout, ref data);
+
+            Array.Resize(ref data, len);
+            return data;
+        }
+    }
+}
