@@ -35,14 +35,4 @@ namespace AlmeLor
 		public MotionType motionType {get; set;}
 		public uint queuedEvents {get; set;}
 	}
-
-	public struct DeviceData
-	{
-		public uint ID {get; set;}
-		// device class, as vendor product index
-		public DeviceClass DeviceClass {get; internal set;}
-		// USB ids
-		public ushort UsbVid {get; internal set;}
-		public ushort UsbPid {get; internal set;}
-	}
 }

@@ -201,7 +201,7 @@ namespace AlmeLor
 			// get status code
 			var status = (ProtocolCode)resp[DVCHeader.HEADER_SIZE + 1];
 			// throw exception on error
-			if (status != ProtocolCode.OK)
+			if (status != ProtocolCode.Ok)
 				throw new ProtocolError { ErrorCode = status };
 
 			// strip header and return payload
@@ -220,7 +220,7 @@ namespace AlmeLor
 			// get status code
 			var status = (ProtocolCode)resp[DVCHeader.HEADER_SIZE + 1];
 			// throw exception on error
-			if (status != ProtocolCode.OK)
+			if (status != ProtocolCode.Ok)
 				throw new ProtocolError { ErrorCode = status };
 		}
 

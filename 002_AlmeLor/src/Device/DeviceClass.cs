@@ -32,6 +32,7 @@ namespace AlmeLor.Device
 
         DS_9000 = 21,
         DS_9500 = 22,
+        DS_9100 = 23,
 
         RM_4000P = 16,
         RM_4010P = 17,
