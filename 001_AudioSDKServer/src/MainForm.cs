@@ -81,6 +81,7 @@ namespace AudioSDK_Server
         private Thread mainComThread = null;
         private bool quitApplication = false;
         private bool quitting = false;
+        private bool loaded = false;
 
         private IContainer components;
         private RichTextBox TextEventLog;
@@ -156,6 +157,11 @@ namespace AudioSDK_Server
 
         private void Form1_Load(object sender, EventArgs e)
         {
+            // Mono raises Load again when the Debug branch below recreates the window handle.
+            if (loaded)
+                return;
+            loaded = true;
+
             // This is subscribed before LoadConfig so configuration messages already reach the log
             // window and history.
             Log.MessageLogged += Log_MessageLogged;
@@ -259,6 +265,7 @@ namespace AudioSDK_Server
             else
             {
                 connectedLastAttempt = true;
+                watchdogTimer.Enabled = true;
             }
 
             firstConnectionAttempt = false;
@@ -751,6 +758,7 @@ namespace AudioSDK_Server
                     mode = RemoteMode.RDP;
                     break;
             }
+            forcedMode = mode != null;
 
             switch (config.GetElementsByTagName("manual")[0].InnerText)
             {
@@ -763,6 +771,8 @@ namespace AudioSDK_Server
             }
 
             string path = config.GetElementsByTagName("path")[0].InnerText;
+            if (manualMode)
+                manualPath = path;
             switch (config.GetElementsByTagName("debug")[0].InnerText)
             {
                 case "true":
@@ -824,11 +834,11 @@ namespace AudioSDK_Server
 
                     DeviceEvent evt;
                     // This drains every event the driver reports as queued before sleeping or
-                    // checking aliveness. A failed read or a Nothing event ends the batch.
+                    // checking aliveness. A failed read or a None event ends the batch.
                     do
                     {
                         if (!driverCom.ReadEventcode(out evt, EVT_READ_TIMEOUT) ||
-                            evt.type == DeviceEventType.Nothing)
+                            evt.type == DeviceEventType.None)
                             break;
 
                         if (!HandleDeviceEvent(evt))
@@ -1222,11 +1232,11 @@ namespace AudioSDK_Server
                 Log.Debug(LOGGER_THREAD, string.Format("[{0}] {1}: Motion = {2}",
                     device.ID, device.DisplayString(), eventDescr.motionType));
 
-                // Motion types other than LiftUp and DropDown are logged but not sent to the SDK.
+                // Motion types other than PickUp and DropDown are logged but not sent to the SDK.
                 switch (eventDescr.motionType)
                 {
-                    case MotionType.LiftUp:
-                        // LiftUp is sent as 2 and DropDown as 1.
+                    case MotionType.PickUp:
+                        // PickUp is sent as 2 and DropDown as 1.
                         OlyDllWrapper.NotifyMotionEvent(device.ID, 2);
                         break;
                     case MotionType.DropDown:

@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using AudioSDK_Server;
+using AudioSDK_Server.Util;
+
+namespace ServerVD.Tests
+{
+    /// <summary>
+    /// Lives in the program's application domain: collects its log and reaches into its MainForm.
+    /// </summary>
+    public class ProgramDomain : MarshalByRefObject
+    {
+        private readonly List<string> log = new List<string>();
+
+        public ProgramDomain()
+        {
+            AudioSDK_Server.Util.Log.MessageLogged += (type, component, message, meta) =>
+            {
+                lock (log)
+                    log.Add(type + ": " + message);
+            };
+        }
+
+        public string[] Lines()
+        {
+            lock (log)
+                return log.ToArray();
+        }
+
+        private MainForm form;
+
+        // Kept once found: Mono drops a form from OpenForms when it recreates its handle.
+        private MainForm Form
+        {
+            get
+            {
+                if (form == null && ProgramRun.WaitFor(() => Application.OpenForms.OfType<MainForm>().Any()))
+                    form = Application.OpenForms.OfType<MainForm>().First();
+                return form;
+            }
+        }
+
+        /// <summary>Calls a MainForm method on its UI thread.</summary>
+        public object Call(string method, params object[] args)
+        {
+            var form = Form;
+            var info = typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            return form.Invoke((Func<object>) (() => info.Invoke(form, args)));
+        }
+
+        public object Field(string name)
+        {
+            var form = Form;
+            var info = typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+            return form.Invoke((Func<object>) (() => info.GetValue(form)));
+        }
+
+        public string WindowText() => (string) Call("get_Text") + "\n" + ((RichTextBox) Field("TextEventLog")).Text;
+
+        public void Log(string message) => AudioSDK_Server.Util.Log.Info("Test", message);
+        public void LogDebug(string message) => AudioSDK_Server.Util.Log.Debug("Test", message);
+        public void Quit() => Call("trayMenuQuit_Click", null, EventArgs.Empty);
+    }
+
+    /// <summary>
+    /// Runs the program through its own entry point in an application domain of its own, with its
+    /// own App.config settings, working folder (for the XML config file) and SDK stand-in log.
+    /// </summary>
+    public sealed class ProgramRun : IDisposable
+    {
+        public static readonly string Bin = Path.GetDirectoryName(typeof(ProgramRun).Assembly.Location);
+
+        public readonly string Work = Path.Combine(Path.GetTempPath(), "servervd-" + Guid.NewGuid().ToString("N"));
+        public readonly ProgramDomain Program;
+        private readonly AppDomain domain;
+        private readonly Thread thread;
+
+        /// <param name="settings">appSettings as "Key=value;Key=value".</param>
+        public ProgramRun(string settings = "", string xmlConfig = null, string session = null)
+        {
+            Directory.CreateDirectory(Work);
+            Environment.CurrentDirectory = Work;
+            if (xmlConfig != null)
+                File.WriteAllText("OAOlyComServerAppCustom.config", xmlConfig);
+            Environment.SetEnvironmentVariable("SERVERVD_SDK_LOG", Path.Combine(Work, "sdk.log"));
+            Environment.SetEnvironmentVariable("SERVERVD_SESSION_PROTOCOL", session);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Work);
+            var config = Path.Combine(Work, "app.config");
+            File.WriteAllText(config, "<?xml version=\"1.0\"?><configuration><appSettings>" + string.Concat(
+                settings.Split(new[] {';'}, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Split('='))
+                    .Select(kv => $"<add key=\"{kv[0]}\" value=\"{kv[1]}\"/>")) + "</appSettings></configuration>");
+
+            domain = AppDomain.CreateDomain("program", null, new AppDomainSetup {ApplicationBase = Bin, ConfigurationFile = config});
+            Program = (ProgramDomain) domain.CreateInstanceAndUnwrap(typeof(ProgramDomain).Assembly.FullName, typeof(ProgramDomain).FullName);
+            thread = new Thread(() => domain.ExecuteAssembly(Path.Combine(Bin, "OAOlyComServerApp.exe")));
+            thread.Start();
+        }
+
+        public string Sdk => File.Exists(Path.Combine(Work, "sdk.log")) ? File.ReadAllText(Path.Combine(Work, "sdk.log")) : "";
+        public string Log => string.Join("\n", Program.Lines());
+
+        public bool Exited(int milliseconds = 15000) => thread.Join(milliseconds);
+
+        /// <summary>Waits up to 15 s for the condition.</summary>
+        public static bool WaitFor(Func<bool> condition, int milliseconds = 15000)
+        {
+            for (var waited = 0; !condition(); waited += 100)
+            {
+                if (waited >= milliseconds)
+                    return false;
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+
+        public bool Logged(string text) => WaitFor(() => Log.Contains(text));
+        public bool SdkSaid(string text) => WaitFor(() => Sdk.Contains(text));
+
+        public void Dispose()
+        {
+            if (thread.IsAlive)
+            {
+                try
+                {
+                    Program.Quit();
+                }
+                catch (Exception)
+                {
+                    // the program quit on its own meanwhile
+                }
+                thread.Join(15000);
+            }
+            try
+            {
+                AppDomain.Unload(domain);
+            }
+            catch (CannotUnloadAppDomainException)
+            {
+            }
+        }
+    }
+}
