@@ -53,6 +53,15 @@ namespace ServerVD.Tests
             return form.Invoke((Func<object>) (() => info.Invoke(form, args)));
         }
 
+        /// <summary>
+        /// Calls an SDK callback on this thread, as the SDK does; returns its code and arguments.
+        /// </summary>
+        public object[] Callback(string method, params object[] args)
+        {
+            var code = typeof(MainForm).GetMethod(method).Invoke(Form, args);
+            return new[] {code}.Concat(args).ToArray();
+        }
+
         public object Field(string name)
         {
             var form = Form;
@@ -60,11 +69,45 @@ namespace ServerVD.Tests
             return form.Invoke((Func<object>) (() => info.GetValue(form)));
         }
 
+        public string FieldType(string name) => Field(name)?.GetType().Name;
+
         public string WindowText() => (string) Call("get_Text") + "\n" + ((RichTextBox) Field("TextEventLog")).Text;
 
         public void Log(string message) => AudioSDK_Server.Util.Log.Info("Test", message);
         public void LogDebug(string message) => AudioSDK_Server.Util.Log.Debug("Test", message);
         public void Quit() => Call("trayMenuQuit_Click", null, EventArgs.Empty);
+    }
+
+    /// <summary>
+    /// The client driver stand-in, listening on a free port that SERVERVD_CLIENT_PORT names.
+    /// </summary>
+    public sealed class Client : IDisposable
+    {
+        public readonly ClientDriver.ClientDriver Driver;
+        private readonly StringWriter output = new StringWriter();
+
+        public Client(string version, params string[] devices)
+        {
+            Driver = new ClientDriver.ClientDriver(Version.Parse(version), devices.Select(ClientDriver.Device.Parse))
+            {
+                Output = TextWriter.Synchronized(output)
+            };
+            Driver.Start(0);
+            Environment.SetEnvironmentVariable("SERVERVD_CLIENT_PORT", Driver.Port.ToString());
+        }
+
+        public string Output
+        {
+            get
+            {
+                lock (Driver.Output)
+                    return output.ToString();
+            }
+        }
+
+        public ClientDriver.Device Device(int id) => Driver.Devices.First(d => d.Id == id);
+
+        public void Dispose() => Driver.Stop();
     }
 
     /// <summary>
