@@ -907,7 +907,7 @@ namespace AudioSDK_Server
                 foreach (string cur in drives)
                 {
                     // Example: "C" gives \\Client\C$, the client drive share that ICA exposes.
-                    string drivePath = Path.Combine(@"\\Client", cur + "$");
+                    string drivePath = Path.Combine(@"\\Client\", cur + "$");
                     if (!DriveMounted(drivePath) && Directory.Exists(Path.Combine(drivePath, "DSS_FLDA")))
                         return drivePath;
                 }
