@@ -1,8 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using AlmeLor;
 using AlmeLor.ICAv3;
 using AlmeLor.ICAv4;
@@ -69,14 +66,9 @@ namespace ServerVD.Tests
         [Fact]
         public void A30ReplyWithAnotherSignatureIsDropped()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Environment.SetEnvironmentVariable("SERVERVD_CLIENT_PORT", ((IPEndPoint) listener.LocalEndpoint).Port.ToString());
-            new Thread(() =>
+            using (new RawClient(socket =>
             {
-                var socket = listener.AcceptSocket();
-                socket.Receive(new byte[15]); // the channel's name
-                Send(socket, BitConverter.GetBytes((ushort) 0x0300));
+                RawClient.Send(socket, BitConverter.GetBytes((ushort) 0x0300));
                 foreach (var signature in new ushort[] {4711, 18505})
                 {
                     socket.Receive(new byte[10]); // a poll
@@ -84,17 +76,16 @@ namespace ServerVD.Tests
                     BitConverter.GetBytes(signature).CopyTo(reply, 0);
                     BitConverter.GetBytes((uint) 15 << 24).CopyTo(reply, 2); // a DS_7000 connects
                     reply[6] = 7;
-                    Send(socket, reply);
+                    RawClient.Send(socket, reply);
                 }
-            }).Start();
-            var driver = new IcaDriverCommunicationV3();
-            Assert.False(driver.ReadEventcode(out _));
-            Assert.True(driver.ReadEventcode(out var connect));
-            Assert.Equal((DeviceEventType.Connect, 7u), (connect.type, connect.deviceId));
-            listener.Stop();
+            }))
+            {
+                var driver = new IcaDriverCommunicationV3();
+                Assert.False(driver.ReadEventcode(out _));
+                Assert.True(driver.ReadEventcode(out var connect));
+                Assert.Equal((DeviceEventType.Connect, 7u), (connect.type, connect.deviceId));
+            }
         }
-
-        static void Send(Socket socket, byte[] data) => socket.Send(BitConverter.GetBytes(data.Length).Concat(data).ToArray());
 
         [Fact]
         public void TheWatchdogReconnectsWhenTheClientComesBack()

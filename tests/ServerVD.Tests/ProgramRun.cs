@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -108,6 +110,38 @@ namespace ServerVD.Tests
         public ClientDriver.Device Device(int id) => Driver.Devices.First(d => d.Id == id);
 
         public void Dispose() => Driver.Stop();
+    }
+
+    /// <summary>
+    /// A client of one channel, written by the test itself, for replies the stand-in never sends.
+    /// </summary>
+    public sealed class RawClient : IDisposable
+    {
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+
+        /// <param name="serve">Talks to the channel once it connected and named itself.</param>
+        public RawClient(Action<Socket> serve)
+        {
+            listener.Start();
+            Environment.SetEnvironmentVariable("SERVERVD_CLIENT_PORT", ((IPEndPoint) listener.LocalEndpoint).Port.ToString());
+            new Thread(() =>
+            {
+                var socket = listener.AcceptSocket();
+                socket.Receive(new byte[BitConverter.ToInt32(Read(socket, 4), 0)]);
+                serve(socket);
+            }) {IsBackground = true}.Start();
+        }
+
+        public static void Send(Socket socket, byte[] data) => socket.Send(BitConverter.GetBytes(data.Length).Concat(data).ToArray());
+
+        private static byte[] Read(Socket socket, int count)
+        {
+            var data = new byte[count];
+            socket.Receive(data);
+            return data;
+        }
+
+        public void Dispose() => listener.Stop();
     }
 
     /// <summary>

@@ -1,9 +1,6 @@
 using System;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using AlmeLor.RDPv3;
 using AlmeLor.RDPv4;
 using Xunit;
@@ -128,23 +125,18 @@ namespace ServerVD.Tests
         [Fact]
         public void AMessageSplitOverSeveralChunksIsReassembled()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Environment.SetEnvironmentVariable("SERVERVD_CLIENT_PORT", ((IPEndPoint) listener.LocalEndpoint).Port.ToString());
             var message = Enumerable.Range(0, 4000).Select(i => (byte) i).ToArray();
-            var client = new Thread(() =>
+            using (new RawClient(socket =>
             {
-                var socket = listener.AcceptSocket();
-                socket.Receive(new byte[10]); // the channel's name
-                socket.Send(BitConverter.GetBytes(0)); // accepted
-                socket.Send(BitConverter.GetBytes(message.Length).Concat(message).ToArray());
-            });
-            client.Start();
-            var channel = new VirtualChannelConnection("olydrv");
-            Assert.Equal(message, channel.ReadData(out var read, 5000));
-            Assert.Equal(4000, read);
-            Assert.Null(channel.ReadData(out _, 100));
-            listener.Stop();
+                RawClient.Send(socket, new byte[0]); // accepted
+                RawClient.Send(socket, message);
+            }))
+            {
+                var channel = new VirtualChannelConnection("olydrv");
+                Assert.Equal(message, channel.ReadData(out var read, 5000));
+                Assert.Equal(4000, read);
+                Assert.Null(channel.ReadData(out _, 100));
+            }
         }
     }
 }
