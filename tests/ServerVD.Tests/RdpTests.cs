@@ -39,6 +39,22 @@ namespace ServerVD.Tests
         }
 
         [Fact]
+        public void WithAutomaticRetryTheProgramConnectsOnceTheClientAppears()
+        {
+            var client = new Client("4.0", "1:RM_4010P");
+            var port = client.Driver.Port;
+            client.Dispose();
+            using (var run = new ProgramRun("AutomaticRetry=true", session: Rdp))
+            {
+                Assert.True(run.Logged("could not connect to the virtual channel"));
+                var appeared = new ClientDriver.ClientDriver(new Version(4, 0), new[] {ClientDriver.Device.Parse("1:RM_4010P")});
+                appeared.Start(port);
+                Assert.True(run.SdkSaid("NotifyConnectHidDevice id 1"));
+                appeared.Stop();
+            }
+        }
+
+        [Fact]
         public void ButtonsMotionAndDisconnectReachTheSdk()
         {
             using (var client = new Client("4.0", "1:RM_4010P"))
