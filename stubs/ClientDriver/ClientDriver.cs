@@ -217,11 +217,7 @@ namespace ClientDriver
                 case 0x00: // version
                     return Frame(0x00, (byte) (((Version.Major & 0xF) << 4) | (Version.Minor & 0xF)));
                 case 0x01: // device list
-                    lock (connections)
-                    {
-                        var present = Devices.Where(d => d.Connected).ToList();
-                        return Frame(0x01, new[] {(byte) present.Count}.Concat(present.SelectMany(d => d.Record())).ToArray());
-                    }
+                    return DeviceList();
                 case 0x02: // events on or off
                     connection.Events = payload.Length > 0 && payload[0] == 1;
                     return Frame(0x02, 0);
@@ -329,13 +325,17 @@ namespace ClientDriver
                     return next;
                 }
             }
-            if (request.Length >= 4 && request[2] == 1)
-                lock (connections)
-                {
-                    var present = Devices.Where(d => d.Connected).ToList();
-                    return Frame(0x01, new[] {(byte) present.Count}.Concat(present.SelectMany(d => d.Record())).ToArray());
-                }
-            return null;
+            return request.Length >= 4 && request[2] == 1 ? DeviceList() : null;
+        }
+
+        /// <summary>The device list frame: a count, then a 6-byte record for each connected device.</summary>
+        private byte[] DeviceList()
+        {
+            lock (connections)
+            {
+                var present = Devices.Where(d => d.Connected).ToList();
+                return Frame(0x01, new[] {(byte) present.Count}.Concat(present.SelectMany(d => d.Record())).ToArray());
+            }
         }
 
         /// <summary>A 3.0 poll response: content holds class, button and status.</summary>
