@@ -88,9 +88,9 @@ namespace ServerVD.Tests
         }
 
         [Fact]
-        public void TheWatchdogReconnectsWhenTheClientComesBack()
+        public void TheWatchdogReconnectsA4xClientWithANewCommandChannel()
         {
-            var client = new Client("3.1", "1:RM_4010P");
+            var client = new Client("4.0", "1:RM_4010P");
             using (var run = new ProgramRun(session: Ica))
             {
                 Assert.True(run.SdkSaid("NotifyConnectHidDevice id 1"));
@@ -99,9 +99,12 @@ namespace ServerVD.Tests
                 Assert.True(run.Logged("Virtual channel communication has failed, attempting to restart."));
                 Assert.True(run.SdkSaid("NotifyDisconnectDevice id 1 = S_SUCCESS"));
                 Assert.Contains("NotifyDisconnectSession = S_SUCCESS", run.Sdk);
-                var back = new ClientDriver.ClientDriver(new Version(3, 1), new[] {ClientDriver.Device.Parse("1:RM_4010P")});
+                var back = new ClientDriver.ClientDriver(new Version(4, 0), new[] {"1:RM_4010P", "2:DR_2200"}.Select(ClientDriver.Device.Parse));
                 back.Start(port);
                 Assert.True(ProgramRun.WaitFor(() => run.Sdk.Split('\n').Count(l => l.Contains("NotifyConnectHidDevice id 1")) == 2));
+                Assert.True(run.SdkSaid("NotifyConnectHidDevice id 2 usb 07b4:0254 type 4"));
+                Assert.Equal(0u, run.Program.Callback("SetMicSensitivityCallback", 1u, 2u)[0]);
+                Assert.Equal(new object[] {0u, 1u, 2u}, run.Program.Callback("GetMicSensitivityCallback", 1u, 0u));
                 back.Stop();
             }
         }

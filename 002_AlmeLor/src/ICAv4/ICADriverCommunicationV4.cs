@@ -11,6 +11,14 @@ namespace AlmeLor.ICAv4
     {
         private VirtualChannel velvodorComChannel;
 
+        private IcaCommandChannel commandChannel;
+
+        /// <summary>
+        /// This connection's command channel, opened on first use and shared by its device list and
+        /// every IcaDeviceProxy.
+        /// </summary>
+        private IcaCommandChannel CommandChannel => commandChannel ??= new IcaCommandChannel();
+
         private const string VIRTUAL_CHANNEL_EVENT = "OLYEV";
 
         public RemoteMode? Mode => RemoteMode.ICA;
@@ -67,8 +75,7 @@ namespace AlmeLor.ICAv4
         /// </summary>
         public List<DeviceData> GetConnectedDevices()
         {
-            var comChannel = new IcaCommandChannel();
-            return comChannel.QueryConnectedDevices();
+            return CommandChannel.QueryConnectedDevices();
         }
 
         public bool ReadEventcode(out DeviceEvent eventDescr, uint timeout)
@@ -95,7 +102,7 @@ namespace AlmeLor.ICAv4
         public IDriverDeviceProxy CreateDeviceProxy(int id)
         {
             // The id is cut to a byte; values above 255 wrap.
-            return new IcaDeviceProxy((byte)id);
+            return new IcaDeviceProxy((byte)id, CommandChannel);
         }
 
         #endregion

@@ -8,25 +8,23 @@ namespace AlmeLor.ICAv4
     class IcaCommandChannel : AbstractProtocolHandler
     {
         /// <summary>
-        /// One command channel is shared by every instance through a static field. Only the first
-        /// construction opens it and checks the version.
+        /// Each construction opens its own command channel and checks the version; the objects of
+        /// one connection share one instance.
         /// </summary>
         private const string VIRTUAL_CHANNEL_CMD = "OLYCMD";
-        private static VirtualChannel velvodorComChannel; 
+        private readonly VirtualChannel velvodorComChannel; 
 
         public IcaCommandChannel() {
-            if (velvodorComChannel == null) {
-                velvodorComChannel = new VirtualChannel(Process.GetCurrentProcess().SessionId, VIRTUAL_CHANNEL_CMD);
+            velvodorComChannel = new VirtualChannel(Process.GetCurrentProcess().SessionId, VIRTUAL_CHANNEL_CMD);
 
-                var clientData = VirtualDriverClientToHost.FromByteArray(velvodorComChannel.QueryClientData(), 0);
-                byte vMaj = clientData.Header.VersionHighest;
-                byte vMin = clientData.Header.VersionLowest;
+            var clientData = VirtualDriverClientToHost.FromByteArray(velvodorComChannel.QueryClientData(), 0);
+            byte vMaj = clientData.Header.VersionHighest;
+            byte vMin = clientData.Header.VersionLowest;
 
-                // The check fails only when the major version is not 4 and the minor version is
-                // above 0.
-                if (vMaj != 4 && vMin > 0)
-                    throw new NotImplementedException($"Unsupported ICA driver version {vMaj}.{vMin}");
-            }
+            // The check fails only when the major version is not 4 and the minor version is
+            // above 0.
+            if (vMaj != 4 && vMin > 0)
+                throw new NotImplementedException($"Unsupported ICA driver version {vMaj}.{vMin}");
             
         }
 

@@ -2,17 +2,17 @@ namespace AlmeLor.ICAv4
 {
     /// <summary>
     /// Forwards each device setting call to the command channel, using the byte id given at
-    /// construction. Each proxy holds its own IcaCommandChannel object, but they all share one
-    /// static channel.
+    /// construction. Every proxy of one connection shares the command channel of its driver.
     /// </summary>
     public class IcaDeviceProxy : IDriverDeviceProxy
     {
         private readonly byte deviceId;
-        private readonly IcaCommandChannel velvodorComChannel = new IcaCommandChannel();
+        private readonly IcaCommandChannel velvodorComChannel;
 
-        public IcaDeviceProxy(byte deviceId)
+        internal IcaDeviceProxy(byte deviceId, IcaCommandChannel velvodorComChannel)
         {
             this.deviceId = deviceId;
+            this.velvodorComChannel = velvodorComChannel;
         }
 
         public MicSens GetMicrophoneSensitivity()
