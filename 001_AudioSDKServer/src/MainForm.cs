@@ -565,6 +565,7 @@ namespace AudioSDK_Server
                 try
                 {
                     driverCom = (IDriverCommunication) Activator.CreateInstance(type, args);
+                    break;
                 }
                 catch (System.Reflection.TargetInvocationException e)
                 {

@@ -22,6 +22,7 @@ namespace ServerVD.Tests
                 Assert.Contains("NotifyConnectHidDevice id 1 usb 07b4:0297 type 7 = S_SUCCESS", run.Sdk);
                 Assert.Contains("Channel established. Client Version: 4.0.", run.Log);
                 Assert.Equal(nameof(RdpDriverCommunicationV4), run.Program.FieldType("driverCom"));
+                Assert.DoesNotContain("Attempting to create RDP v3.0", run.Log);
             }
         }
 
