@@ -7,7 +7,8 @@
  * message when it offers the channel or closes the connection when it does not. Reads hand each
  * client message over as an RDP dynamic channel does: in chunks of at most 1600 data bytes, each
  * behind the 8-byte CHANNEL_PDU_HEADER (little-endian length, flags FIRST=1 / LAST=2), one chunk a
- * read. The last error goes through errno, which Mono hands to Marshal.GetLastWin32Error. */
+ * read; a read that times out fails with ERROR_IO_PENDING. The last error goes through errno, which
+ * Mono hands to Marshal.GetLastWin32Error. */
 #include <arpa/inet.h>
 #include <errno.h>
 #include <poll.h>
@@ -21,6 +22,7 @@
 #define CHUNK_LENGTH 1600
 #define CHANNEL_FLAG_FIRST 1
 #define CHANNEL_FLAG_LAST 2
+#define ERROR_IO_PENDING 997
 
 typedef struct {
     int fd;
@@ -139,7 +141,7 @@ int WTSVirtualChannelRead(channel *ch, uint32_t timeout, unsigned char *buffer, 
         struct pollfd p = { .fd = ch->fd, .events = POLLIN };
         int ready = poll(&p, 1, timeout == 0xFFFFFFFF ? -1 : (int) timeout);
         if (ready <= 0) {
-            errno = ready == 0 ? ETIMEDOUT : errno;
+            errno = ready == 0 ? ERROR_IO_PENDING : errno;
             return 0;
         }
         ch->message = recv_message(ch->fd, &ch->length);

@@ -36,6 +36,8 @@ namespace ServerVD.Tests
                 Assert.Equal(nameof(RdpDriverCommunicationV3), run.Program.FieldType("driverCom"));
                 client.Driver.Command("press 1 Rec");
                 Assert.True(run.SdkSaid("NotifyButtonEvent id 1 message 1532 push (1) = S_SUCCESS"));
+                client.Dispose();
+                Assert.True(run.Logged("Virtual channel communication has failed"));
             }
         }
 
@@ -75,6 +77,8 @@ namespace ServerVD.Tests
                 client.Driver.Command("connect 1");
                 Assert.True(ProgramRun.WaitFor(() => run.Sdk.Split('\n').Count(l => l.Contains("NotifyConnectHidDevice id 1")) == 2));
             }
+                client.Dispose();
+                Assert.True(run.Logged("Virtual channel communication has failed"));
         }
 
         [Fact]

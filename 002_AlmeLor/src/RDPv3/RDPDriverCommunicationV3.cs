@@ -180,7 +180,7 @@ namespace AlmeLor.RDPv3
                 retList.AddRange(buffer.Take(bytesRead));
                 read += bytesRead;
 
-                if (result == 0)
+                if (result != 0)
                     break;
 
                 switch (error)

@@ -153,9 +153,9 @@ namespace AlmeLor.RDPv4
                 bit.AddRange(buf.Take(num));
                 read += num;
 
-                // A failed read ends the loop and returns whatever was collected, which may be
-                // null.
-                if (ret == 0)
+                // A successful read ends the loop and returns what was collected. A failed one
+                // is told apart by its error below.
+                if (ret != 0)
                 {
                     break;
                 }
