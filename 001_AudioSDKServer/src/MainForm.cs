@@ -606,16 +606,20 @@ namespace AudioSDK_Server
                     Log.Warn(LOGGER_THREAD, "NotifyDisconnectSession: S_FAIL");
             }
 
-            /* Unmount drives */
-            foreach (KeyValuePair<uint, Mount> kv in driveMounts)
-                UnmapDevice(kv.Key);
+            // Detection tasks and SDK callbacks take the same lock to record a mount or use a proxy.
+            lock (this)
+            {
+                /* Unmount drives */
+                foreach (KeyValuePair<uint, Mount> kv in driveMounts)
+                    UnmapDevice(kv.Key);
 
-            UnregisterSdkCallbacks();
+                UnregisterSdkCallbacks();
 
-            // Both maps are emptied after the drives are unmapped, because UnmapDevice needs the
-            // mount entries.
-            initializedDevices.Clear();
-            driveMounts.Clear();
+                // Both maps are emptied after the drives are unmapped, because UnmapDevice needs the
+                // mount entries.
+                initializedDevices.Clear();
+                driveMounts.Clear();
+            }
 
             connectedLastAttempt = false;
         }
@@ -865,14 +869,16 @@ namespace AudioSDK_Server
 
         private bool DriveMounted(string drv)
         {
-            foreach (KeyValuePair<uint, Mount> kv in driveMounts)
-            {
-                // Both the original path and the remapped path are compared. A UNC share already
-                // mapped to a letter is then skipped whether it shows up as the UNC path or as the
-                // letter.
-                if (kv.Value.OrigPath == drv || kv.Value.Path == drv)
-                    return true;
-            }
+            // Detection tasks run this while another may record its mount.
+            lock (this)
+                foreach (KeyValuePair<uint, Mount> kv in driveMounts)
+                {
+                    // Both the original path and the remapped path are compared. A UNC share already
+                    // mapped to a letter is then skipped whether it shows up as the UNC path or as the
+                    // letter.
+                    if (kv.Value.OrigPath == drv || kv.Value.Path == drv)
+                        return true;
+                }
             return false;
         }
 
@@ -1021,7 +1027,8 @@ namespace AudioSDK_Server
                         // The mount is recorded before notifying the SDK. A failed notify
                         // therefore still leaves the drive to be unmapped on disconnect or
                         // shutdown.
-                        driveMounts[dev.ID] = driveObj;
+                        lock (this)
+                            driveMounts[dev.ID] = driveObj;
                         if (OlyDllWrapper.NotifyConnectDvrDevice(dev.ID, dev.UsbPid, dev.UsbVid, driveObj.Path) != S_SUCCESS)
                         {
                             Log.Warn(LOGGER_THREAD, "NotifyConnectDvrDevice: S_FAIL");
