@@ -235,9 +235,9 @@ namespace AlmeLor.RDPv3
                 bool isLast;
                 uint chunkLen;
 
-                // Needs more than 8 bytes, so a chunk with an empty payload that is exactly 8
-                // bytes waits for more data. The cast to long keeps chunkLen + 8 from wrapping.
-                if (recvBuf.Count() > 8
+                // Needs the 8-byte header, so a chunk with an empty payload is taken as it stands.
+                // The cast to long keeps chunkLen + 8 from wrapping.
+                if (recvBuf.Count() >= 8
                     && InspectHeader(recvBuf, out isLast, out chunkLen)
                     && (long)chunkLen + 8 <= recvBuf.Count)
                 {
@@ -269,7 +269,8 @@ namespace AlmeLor.RDPv3
         {
             List<byte> buf = new List<byte>(data);
             DVCHeader.Prepend(ref buf, pkgType);
-            WtsApi32.WTSVirtualChannelWrite(dvcHandle, buf.ToArray(), buf.Count, out written);
+            if (WtsApi32.WTSVirtualChannelWrite(dvcHandle, buf.ToArray(), buf.Count, out written) == 0)
+                throw new Win32Exception(Marshal.GetLastWin32Error());
         }
 
         /// <summary>

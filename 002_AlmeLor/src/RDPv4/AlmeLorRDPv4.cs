@@ -214,7 +214,7 @@ namespace AlmeLor.RDPv4
             byte[] last = null;
             while (true)
             {
-                if (recvBuf.Count() > 8)
+                if (recvBuf.Count() >= 8)
                 {
                     if (InspectHeader(recvBuf, out var isLast, out var pktlen))
                     {
@@ -249,12 +249,13 @@ namespace AlmeLor.RDPv4
         }
 
         /// <summary>
-        /// The whole frame is handed over in one call. The result code is not checked, and written
-        /// reports the bytes accepted.
+        /// The whole frame is handed over in one call. A failed write throws Win32Exception, and
+        /// written reports the bytes accepted.
         /// </summary>
         public void WriteData(byte[] data, out int written)
         {
-            WtsApi32.WTSVirtualChannelWrite(dvcHandle, data, data.Length, out written);
+            if (WtsApi32.WTSVirtualChannelWrite(dvcHandle, data, data.Length, out written) == 0)
+                throw new Win32Exception(Marshal.GetLastWin32Error());
         }
     }
 
