@@ -617,6 +617,8 @@ namespace AudioSDK_Server
 
                 // Both maps are emptied after the drives are unmapped, because UnmapDevice needs the
                 // mount entries.
+                foreach (IDriverDeviceProxy proxy in initializedDevices.Values)
+                    (proxy as IDisposable)?.Dispose();
                 initializedDevices.Clear();
                 driveMounts.Clear();
             }
@@ -1073,6 +1075,8 @@ namespace AudioSDK_Server
             // The SDK is notified first, then the proxy is dropped so later callbacks for this ID
             // report a communication error. The drive is unmapped before its mount entry is
             // forgotten.
+            if (initializedDevices.TryGetValue(device.ID, out IDriverDeviceProxy proxy))
+                (proxy as IDisposable)?.Dispose();
             initializedDevices.Remove(device.ID);
             UnmapDevice(device.ID);
             driveMounts.Remove(device.ID);

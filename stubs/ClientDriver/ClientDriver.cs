@@ -5,7 +5,8 @@
 // version: "olydrv" (RDP) and "OLYEV"/"OLYCMD" (ICA) for 4.x, "olydrv" and "VelvodorCom" (ICA)
 // for 3.x; it answers an offered channel with its module data and closes any other. It holds its
 // devices and their settings, speaks the driver protocol the program's driver classes expect, and
-// takes events typed on its standard input. It prints what it receives and sends.
+// takes events typed on its standard input. It prints what it receives and sends, and each channel
+// that closes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -184,6 +185,7 @@ namespace ClientDriver
                 lock (connections)
                     connections.Remove(connection);
                 socket.Close();
+                Print($"channel {connection.Name} closed");
             }
         }
 

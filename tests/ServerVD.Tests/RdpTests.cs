@@ -74,11 +74,12 @@ namespace ServerVD.Tests
                 Assert.True(run.SdkSaid("NotifyMotionEvent id 1 motion drop-down (1) = S_SUCCESS"));
                 client.Driver.Command("disconnect 1");
                 Assert.True(run.SdkSaid("NotifyDisconnectDevice id 1 = S_SUCCESS"));
+                Assert.True(ProgramRun.WaitFor(() => client.Output.Contains("channel olydrv closed")));
                 client.Driver.Command("connect 1");
                 Assert.True(ProgramRun.WaitFor(() => run.Sdk.Split('\n').Count(l => l.Contains("NotifyConnectHidDevice id 1")) == 2));
-            }
                 client.Dispose();
                 Assert.True(run.Logged("Virtual channel communication has failed"));
+            }
         }
 
         [Fact]

@@ -149,7 +149,10 @@ namespace AlmeLor.RDPv3
             Version clientVer = QueryClientVersion();
             // Only client drivers below 4.0 are accepted here; 4.x is rejected.
             if (clientVer >= new Version(4, 0))
+            {
+                WtsApi32.WTSVirtualChannelClose(dvcHandle);
                 throw new NotSupportedException("Client driver version not supported");
+            }
 
             ClientMajorVersion = (uint)clientVer.Major;
             ClientMinorVersion = (uint) clientVer.Minor;

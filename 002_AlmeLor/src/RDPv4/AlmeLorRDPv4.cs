@@ -257,13 +257,19 @@ namespace AlmeLor.RDPv4
             if (WtsApi32.WTSVirtualChannelWrite(dvcHandle, data, data.Length, out written) == 0)
                 throw new Win32Exception(Marshal.GetLastWin32Error());
         }
+
+        public void Close()
+        {
+            WtsApi32.WTSVirtualChannelClose(dvcHandle);
+        }
     }
 
     /// <summary>
     /// Binds device calls to one device id over its own channel instance. The id is cast to a byte,
     /// so only its low 8 bits are used and 256 becomes 0.
+    /// Dispose closes the channel.
     /// </summary>
-    public class RdpDeviceProxy : AbstractProtocolHandler, IDriverDeviceProxy
+    public class RdpDeviceProxy : AbstractProtocolHandler, IDriverDeviceProxy, IDisposable
     {
         VirtualChannelConnection channel;
         readonly byte deviceId;
@@ -272,6 +278,11 @@ namespace AlmeLor.RDPv4
         {
             channel = new VirtualChannelConnection("olydrv");
             this.deviceId = (byte) deviceId;
+        }
+
+        public void Dispose()
+        {
+            channel.Close();
         }
 
         protected override void WriteRaw(byte[] data)
@@ -368,7 +379,10 @@ namespace AlmeLor.RDPv4
             // event delivery ever being turned on.
             var version = QueryClientVersion();
             if (version.Major < 4)
+            {
+                channel.Close();
                 throw new NotSupportedException("Client version is too old");
+            }
             ClientMajorVersion = (uint)version.Major;
             ClientMinorVersion = (uint)version.Minor;
 
