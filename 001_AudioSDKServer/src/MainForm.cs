@@ -614,11 +614,11 @@ namespace AudioSDK_Server
                     UnmapDevice(kv.Key);
 
                 UnregisterSdkCallbacks();
+                foreach (IDriverDeviceProxy proxy in initializedDevices.Values)
+                    (proxy as IDisposable)?.Dispose();
 
                 // Both maps are emptied after the drives are unmapped, because UnmapDevice needs the
                 // mount entries.
-                foreach (IDriverDeviceProxy proxy in initializedDevices.Values)
-                    (proxy as IDisposable)?.Dispose();
                 initializedDevices.Clear();
                 driveMounts.Clear();
             }
