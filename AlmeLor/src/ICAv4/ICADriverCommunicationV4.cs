@@ -9,7 +9,7 @@ namespace AlmeLor.ICAv4
 {
     public class IcaDriverCommunicationV4 : AbstractDriverCommunication, IDriverCommunication
     {
-        private VirtualChannel velvodorComChannel;
+        private VirtualChannel eventChannel;
 
         private IcaCommandChannel commandChannel;
 
@@ -31,13 +31,13 @@ namespace AlmeLor.ICAv4
 
         protected override void WriteRaw(byte[] data)
         {
-            velvodorComChannel.WriteData(data);
+            eventChannel.WriteData(data);
         }
 
         protected override byte[] ReadRaw(uint timeout)
         {
             byte[] data = new byte[512];
-            int len = velvodorComChannel.ReadData((int)timeout, ref data);
+            int len = eventChannel.ReadData((int)timeout, ref data);
 
             Array.Resize(ref data, len);
             return data;
@@ -52,14 +52,14 @@ namespace AlmeLor.ICAv4
             int sessionId = Process.GetCurrentProcess().SessionId;
             try
             {
-                velvodorComChannel = new VirtualChannel(sessionId, VIRTUAL_CHANNEL_EVENT);
+                eventChannel = new VirtualChannel(sessionId, VIRTUAL_CHANNEL_EVENT);
             }
             catch (ArgumentNullException e)
             {
                 throw new NotSupportedException("Unsupported or not-installed client driver ver. 4.0", e);
             }
 
-            var clientData = VirtualDriverClientToHost.FromByteArray(velvodorComChannel.QueryClientData(), 0);
+            var clientData = VirtualDriverClientToHost.FromByteArray(eventChannel.QueryClientData(), 0);
 
             ClientMajorVersion = clientData.Header.VersionHighest;
             ClientMinorVersion = clientData.Header.VersionLowest;
@@ -113,7 +113,7 @@ namespace AlmeLor.ICAv4
         public bool CheckAlive()
         {
             try {
-                velvodorComChannel.QueryClientData();
+                eventChannel.QueryClientData();
                 return true;
             } catch {
                 return false;

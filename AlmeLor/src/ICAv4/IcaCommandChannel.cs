@@ -12,12 +12,12 @@ namespace AlmeLor.ICAv4
         /// one connection share one instance.
         /// </summary>
         private const string VIRTUAL_CHANNEL_CMD = "OLYCMD";
-        private readonly VirtualChannel velvodorComChannel; 
+        private readonly VirtualChannel channel; 
 
         public IcaCommandChannel() {
-            velvodorComChannel = new VirtualChannel(Process.GetCurrentProcess().SessionId, VIRTUAL_CHANNEL_CMD);
+            channel = new VirtualChannel(Process.GetCurrentProcess().SessionId, VIRTUAL_CHANNEL_CMD);
 
-            var clientData = VirtualDriverClientToHost.FromByteArray(velvodorComChannel.QueryClientData(), 0);
+            var clientData = VirtualDriverClientToHost.FromByteArray(channel.QueryClientData(), 0);
             byte vMaj = clientData.Header.VersionHighest;
             byte vMin = clientData.Header.VersionLowest;
 
@@ -30,7 +30,7 @@ namespace AlmeLor.ICAv4
 
         protected override void WriteRaw(byte[] data)
         {
-            velvodorComChannel.WriteData(data);
+            channel.WriteData(data);
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace AlmeLor.ICAv4
         protected override byte[] ReadRaw(uint timeout)
         {
             byte[] data = new byte[512];
-            int len = velvodorComChannel.ReadData((int)timeout, ref data);
+            int len = channel.ReadData((int)timeout, ref data);
 
             Array.Resize(ref data, len);
             return data;

@@ -7,62 +7,62 @@ namespace AlmeLor.ICAv4
     public class IcaDeviceProxy : IDriverDeviceProxy
     {
         private readonly byte deviceId;
-        private readonly IcaCommandChannel velvodorComChannel;
+        private readonly IcaCommandChannel commandChannel;
 
-        internal IcaDeviceProxy(byte deviceId, IcaCommandChannel velvodorComChannel)
+        internal IcaDeviceProxy(byte deviceId, IcaCommandChannel commandChannel)
         {
             this.deviceId = deviceId;
-            this.velvodorComChannel = velvodorComChannel;
+            this.commandChannel = commandChannel;
         }
 
         public MicSens GetMicrophoneSensitivity()
         {
-            return velvodorComChannel.GetMicrophoneSensitivity(deviceId);
+            return commandChannel.GetMicrophoneSensitivity(deviceId);
         }
 
         public void SetMicrophoneSensitivity(MicSens sens)
         {
-            velvodorComChannel.SetMicrophoneSensitivity(deviceId, sens);
+            commandChannel.SetMicrophoneSensitivity(deviceId, sens);
         }
 
         public string GetAuthorId()
         {
-            return velvodorComChannel.GetAuthorId(deviceId);
+            return commandChannel.GetAuthorId(deviceId);
         }
 
         public void SetAuthorId(string id)
         {
-            velvodorComChannel.SetAuthorId(deviceId, id);
+            commandChannel.SetAuthorId(deviceId, id);
         }
 
         public LedCtrlMode GetLedControlMode()
         {
-            return velvodorComChannel.GetLedControlMode(deviceId);
+            return commandChannel.GetLedControlMode(deviceId);
         }
 
         public void SetLedControlMode(LedCtrlMode mode)
         {
-            velvodorComChannel.SetLedControlMode(deviceId, mode);
+            commandChannel.SetLedControlMode(deviceId, mode);
         }
 
         public DrLedState GetDrLedState(DrLedType led)
         {
-            return velvodorComChannel.GetDrLedState(deviceId, led);
+            return commandChannel.GetDrLedState(deviceId, led);
         }
 
         public void SetDrLedState(DrLedType led, DrLedState state)
         {
-            velvodorComChannel.SetDrLedState(deviceId, led, state);
+            commandChannel.SetDrLedState(deviceId, led, state);
         }
 
         public RmFunctionLeds GetRmFunctionLeds()
         {
-            return velvodorComChannel.GetRmFunctionLeds(deviceId);
+            return commandChannel.GetRmFunctionLeds(deviceId);
         }
 
         public void SetRmFunctionLeds(RmFunctionLeds leds)
         {
-            velvodorComChannel.SetRmFunctionLeds(deviceId, leds);
+            commandChannel.SetRmFunctionLeds(deviceId, leds);
         }
     }
 }
