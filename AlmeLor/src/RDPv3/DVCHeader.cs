@@ -21,7 +21,7 @@ namespace AlmeLor.RDPv3
         /// </summary>
         public static void Prepend(ref List<byte> data, byte type)
         {
-            int packetSize = data.Count + 4;
+            int packetSize = data.Count + HEADER_SIZE;
             data.Insert(0, (byte)(packetSize >> 8));
             data.Insert(1, (byte)(packetSize & 0xFF));
             data.Insert(2, type);
@@ -38,7 +38,7 @@ namespace AlmeLor.RDPv3
             byte   packetType   = data[2];
             byte   reserved     = data[3];
 
-            data.RemoveRange(0, 4);
+            data.RemoveRange(0, HEADER_SIZE);
 
             return new DVCHeader
             {

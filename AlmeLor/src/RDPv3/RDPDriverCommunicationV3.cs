@@ -48,7 +48,7 @@ namespace AlmeLor.RDPv3
             /// one full PDU.
             /// </summary>
             public const int CHANNEL_CHUNK_LENGTH = 1600;
-            public const int CHANNEL_PDU_LENGTH = 1600 + 8;
+            public const int CHANNEL_PDU_LENGTH = CHANNEL_CHUNK_LENGTH + 8;
 
             [DllImport("Wtsapi32.dll", SetLastError=true)]
             public static extern IntPtr WTSVirtualChannelOpen(
@@ -219,7 +219,7 @@ namespace AlmeLor.RDPv3
                 return false;
 
             packetLength = BitConverter.ToUInt32(data.Take(4).ToArray(), 0);
-            isLast = (BitConverter.ToUInt32(data.Take(8).ToArray(), 4) & 0x00000002) != 0;
+            isLast = (BitConverter.ToUInt32(data.Take(8).ToArray(), 4) & WtsApi32.CHANNEL_FLAG_LAST) != 0;
 
             return true;
         }
@@ -290,7 +290,7 @@ namespace AlmeLor.RDPv3
 
             int read;
             var rdata = ReadData(out read);
-            return new Version(rdata[4] >> 4 & 15, rdata[4] & 15);
+            return new Version(rdata[DVCHeader.HEADER_SIZE] >> 4 & 15, rdata[DVCHeader.HEADER_SIZE] & 15);
         }
 
         private void ReceiveEvents(bool state)
@@ -316,7 +316,7 @@ namespace AlmeLor.RDPv3
 
             // The payload starts after the 4-byte DVCHeader. It holds a count, then 6 bytes per
             // device: id, class, and VID and PID each big-endian.
-            int i = 4;
+            int i = DVCHeader.HEADER_SIZE;
             int count = rawData[i++];
 
             for (int idx = 0; idx < count; idx++)
@@ -355,7 +355,7 @@ namespace AlmeLor.RDPv3
             if (rawData == null)
                 return false;
 
-            uint idx = 4;
+            uint idx = DVCHeader.HEADER_SIZE;
 
             if (rawData.Length <= idx)
                 return false;
