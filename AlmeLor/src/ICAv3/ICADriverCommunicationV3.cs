@@ -137,14 +137,12 @@ namespace AlmeLor.ICAv3
             if (buttonCode > 0 && !Enum.IsDefined(typeof(Button.Button), (int)buttonCode))
                 return false;
 
-            DeviceClass drvCls = (DeviceClass)drvClsType;
-            eventDescr.deviceClass = drvCls;
+            eventDescr.deviceClass = (DeviceClass)drvClsType;
 
             if (buttonCode > 0)
             {
-                Button.Button buttonVal = (Button.Button)buttonCode;
                 eventDescr.type = DeviceEventType.ButtonEvent;
-                eventDescr.buttonEventCode = buttonVal;
+                eventDescr.buttonEventCode = (Button.Button)buttonCode;
                 eventDescr.buttonEventValue = buttonStatus;
             }
             else if (buttonStatus == 0)
@@ -165,7 +163,6 @@ namespace AlmeLor.ICAv3
         /// </summary>
         public bool ReadEvent(out DeviceEvent eventDescr, uint timeout)
         {
-            bool retVal = false;
             eventDescr = new DeviceEvent();
 
             var requestPacket = new VelvodorComRequestPacket
@@ -193,8 +190,7 @@ namespace AlmeLor.ICAv3
                 return false;
             }
 
-            retVal = ParseResponse(responsePacket, out eventDescr);
-            return retVal;
+            return ParseResponse(responsePacket, out eventDescr);
         }
     }
 }

@@ -76,7 +76,7 @@ namespace AlmeLor.ICAv3
             // length counts the header too.
             int packetLen = (readbuf[0] << 8) | readbuf[1];
             // Keeps bytes 4 to packetLen, so a length of 10 yields 6 payload bytes.
-            data = new List<byte>(readbuf.Take(packetLen).Skip(4)).ToArray();
+            data = readbuf.Take(packetLen).Skip(4).ToArray();
         }
 
         private void SendPacket(uint packetType, byte[] data)
