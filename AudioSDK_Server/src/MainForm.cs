@@ -129,7 +129,7 @@ namespace AudioSDK_Server
             this.Text = WINDOW_TITLE + " (" + Application.ProductVersion + ")";
 
             // The helper window's FormClosed is the signal to really quit. It sets quitApplication
-            // so Form1_FormClosing does not just minimise.
+            // so MainForm_FormClosing does not just minimise.
             WndProcReceiver fakeWin = new WndProcReceiver();
             fakeWin.FormClosed += delegate(object sender, FormClosedEventArgs args)
             {
@@ -155,7 +155,7 @@ namespace AudioSDK_Server
             Log.Error(LOGGER, ((Exception)e.ExceptionObject).StackTrace);
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void MainForm_Load(object sender, EventArgs e)
         {
             // Mono raises Load again when the Debug branch below recreates the window handle.
             if (loaded)
@@ -633,7 +633,7 @@ namespace AudioSDK_Server
                 Log.Warn(LOGGER_THREAD, "OlysvdTerminate: S_FAIL");
         }
 
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             // Closing from the window or taskbar only hides the form to the tray. A real close
             // needs quitApplication, set by Quit or the helper window, or a Windows shutdown.
@@ -1499,8 +1499,8 @@ namespace AudioSDK_Server
             this.ShowInTaskbar = false;
             this.Text = "OALSXVD";
             this.WindowState = System.Windows.Forms.FormWindowState.Minimized;
-            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Form1_FormClosing);
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.MainForm_FormClosing);
+            this.Load += new System.EventHandler(this.MainForm_Load);
             this.trayIconMenu.ResumeLayout(false);
             this.ResumeLayout(false);
         }
