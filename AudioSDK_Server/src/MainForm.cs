@@ -194,8 +194,7 @@ namespace AudioSDK_Server
             }
 
             /* Initialize Minoza Server VD */
-            int res = OlyDllWrapper.OlysvdInitialize();
-            if (res == S_SUCCESS)
+            if (OlyDllWrapper.OlysvdInitialize() == S_SUCCESS)
                 LogMessage("Minoza ServerVD interface initialized successfully", Color.Black);
 
             /* General Startup */
