@@ -1,3 +1,0 @@
-namespace AlmeLor.Button
-{
-}
