@@ -139,7 +139,10 @@ int WTSVirtualChannelRead(channel *ch, uint32_t timeout, unsigned char *buffer, 
     *read = 0;
     if (!ch->message) {
         struct pollfd p = { .fd = ch->fd, .events = POLLIN };
-        int ready = poll(&p, 1, timeout == 0xFFFFFFFF ? -1 : (int) timeout);
+        int ready;
+        do
+            ready = poll(&p, 1, timeout == 0xFFFFFFFF ? -1 : (int) timeout);
+        while (ready < 0 && errno == EINTR);
         if (ready <= 0) {
             errno = ready == 0 ? ERROR_IO_PENDING : errno;
             return 0;
